@@ -241,7 +241,16 @@ namespace Ralvalio
             catch (EntryPointNotFoundException)
             {
             }
-            return DeviceDpi / 96f;
+            // Mono's Windows Forms has no DeviceDpi either; its screens count as 96 DPI.
+            try { return FormDpi() / 96f; }
+            catch (MissingMethodException) { return 1f; }
+        }
+
+        // Apart from ScreenScale, so that a runtime without DeviceDpi fails only here.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        int FormDpi()
+        {
+            return DeviceDpi;
         }
 
         static Size Scaled(Size css, float k)

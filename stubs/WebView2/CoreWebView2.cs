@@ -71,8 +71,8 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<object> ContainsFullScreenElementChanged;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
 
-        // A screencast frame, raised on the socket's thread.
-        internal event Action<Image> Frame;
+        // A screencast frame's JPEG bytes, raised on the socket's thread.
+        internal event Action<byte[]> Frame;
 
         public CoreWebView2Environment Environment { get; private set; }
         public CoreWebView2Settings Settings { get; private set; }
@@ -250,7 +250,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 Send("Page.screencastFrameAck", new Dictionary<string, object> { { "sessionId", parameters["sessionId"] } });
                 var frame = Frame;
-                if (frame != null) frame(Image.FromStream(new MemoryStream(Convert.FromBase64String(Chromium.Text(parameters, "data")))));
+                if (frame != null) frame(Convert.FromBase64String(Chromium.Text(parameters, "data")));
                 return;
             }
             if (from == session || from == null && method.StartsWith("Target.", StringComparison.Ordinal))

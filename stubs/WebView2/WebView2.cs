@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -46,21 +47,22 @@ namespace Microsoft.Web.WebView2.WinForms
                 page.Close();
                 return;
             }
-            page.Frame += delegate(Image image)
+            page.Frame += delegate(byte[] jpeg)
             {
                 try
                 {
+                    // Copied into a Bitmap: Mono draws a JPEG that still reads from its stream as nothing.
                     BeginInvoke((Action)delegate
                     {
-                        Image old = frame;
-                        frame = image;
-                        if (old != null) old.Dispose();
+                        if (frame != null) frame.Dispose();
+                        using (var image = Image.FromStream(new MemoryStream(jpeg))) frame = new Bitmap(image);
+
                         Invalidate();
                     });
                 }
                 catch (InvalidOperationException)
                 {
-                    image.Dispose(); // the control has gone
+                    // the control has gone
                 }
             };
             CoreWebView2 = page;

@@ -92,26 +92,32 @@ namespace Microsoft.Web.WebView2.Core
             string port = Path.Combine(folder, "DevToolsActivePort");
             File.Delete(port);
             var chromium = new Chromium();
-            var start = new ProcessStartInfo(executable,
+            // A shell holds chromium and ends it once this program's end of its input closes, so
+            // not even a killed program leaves one behind.
+            var start = new ProcessStartInfo("/bin/sh",
+                "-c 'exec 3<&0; \"$0\" \"$@\" < /dev/null 3<&- & c=$!; (read line <&3; kill $c) & wait $c' \"" + executable + "\" " +
                 "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking " +
                 "--disable-component-update --disable-sync --disable-quic --disable-popup-blocking " +
                 "--use-fake-device-for-media-stream --remote-debugging-port=0 " +
                 "\"--user-data-dir=" + folder + "\" " + arguments + " about:blank")
             {
-                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true
+                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
+                RedirectStandardInput = true
             };
-            chromium.process = Process.Start(start);
-            chromium.process.ErrorDataReceived += delegate { };
-            chromium.process.OutputDataReceived += delegate { };
-            chromium.process.BeginErrorReadLine();
-            chromium.process.BeginOutputReadLine();
-
-            // The browser writes its port and its socket's path once it listens.
+            // The browser writes its port and its socket's path once it listens. One that ends at
+            // once found the folder still held by a chromium that is closing, and starts again.
             string[] lines = null;
             for (int i = 0; i < 300 && (lines == null || lines.Length < 2); i++)
             {
+                if (chromium.process == null || chromium.process.HasExited)
+                {
+                    chromium.process = Process.Start(start);
+                    chromium.process.ErrorDataReceived += delegate { };
+                    chromium.process.OutputDataReceived += delegate { };
+                    chromium.process.BeginErrorReadLine();
+                    chromium.process.BeginOutputReadLine();
+                }
                 await Task.Delay(100).ConfigureAwait(false);
-                if (chromium.process.HasExited) throw new InvalidOperationException("chromium ended at its start");
                 try { lines = File.ReadAllLines(port); } catch (IOException) { }
             }
             if (lines == null || lines.Length < 2) throw new TimeoutException("chromium did not open its DevTools port");
@@ -215,12 +221,12 @@ namespace Microsoft.Web.WebView2.Core
             try
             {
                 Call("Browser.close").Wait(3000);
-                if (!process.WaitForExit(3000)) process.Kill();
             }
             catch (Exception)
             {
-                try { process.Kill(); } catch (Exception) { }
             }
+            process.StandardInput.Close();
+            process.WaitForExit(5000);
         }
 
         internal static Dictionary<string, object> Get(Dictionary<string, object> word, string key)

@@ -105,12 +105,16 @@ namespace Microsoft.Web.WebView2.Core
                 RedirectStandardInput = true
             };
             // The browser writes its port and its socket's path once it listens. One that ends at
-            // once found the folder still held by a chromium that is closing, and starts again.
+            // once may have found the folder still held by a chromium that is closing, and starts
+            // again a few times.
             string[] lines = null;
+            int starts = 0;
             for (int i = 0; i < 300 && (lines == null || lines.Length < 2); i++)
             {
                 if (chromium.process == null || chromium.process.HasExited)
                 {
+                    if (++starts > 10) throw new InvalidOperationException("chromium ended at its start");
+                    if (starts > 1) await Task.Delay(500).ConfigureAwait(false);
                     chromium.process = Process.Start(start);
                     chromium.process.ErrorDataReceived += delegate { };
                     chromium.process.OutputDataReceived += delegate { };

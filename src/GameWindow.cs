@@ -221,6 +221,8 @@ namespace Ralvalio
                 {
                     cp.Style |= 0x00020000; // WS_MINIMIZEBOX
                 }
+                // Capture software finds the windows by this class name
+                if (CaptureClass.Ready) cp.ClassName = CaptureClass.Name;
                 return cp;
             }
         }

@@ -114,13 +114,20 @@ namespace Ralvalio.Tests
             Assert.True(File.Exists(app.Exe + ".old"));
         }
 
+        // A profile's saved placement, as a closed game window writes it.
+        static string Saved(App app, string profile, string placement)
+        {
+            Directory.CreateDirectory(app.Profile(profile));
+            string saved = Path.Combine(app.Profile(profile), "window.txt");
+            File.WriteAllText(saved, placement);
+            return saved;
+        }
+
         [Fact]
         public void Job8_AGameWindowTakesItsSavedPlacementAndWritesItBackOnClose()
         {
             var app = new App();
-            Directory.CreateDirectory(app.Profile("p8"));
-            string saved = Path.Combine(app.Profile("p8"), "window.txt");
-            File.WriteAllText(saved, "100 80 800 600 normal 0");
+            string saved = Saved(app, "p8", "100 80 800 600 normal 0");
             using (var site = new Site())
             using (var game = app.Start("--game", "--profile=p8", "--url=" + site.Address))
             using (var pages = new Pages(app, "p8"))
@@ -136,9 +143,7 @@ namespace Ralvalio.Tests
         public void Job8_APlacementOffEveryScreenIsRejected()
         {
             var app = new App();
-            Directory.CreateDirectory(app.Profile("default"));
-            string saved = Path.Combine(app.Profile("default"), "window.txt");
-            File.WriteAllText(saved, "-9000 -9000 800 600 normal 0");
+            string saved = Saved(app, "default", "-9000 -9000 800 600 normal 0");
             using (var site = new Site())
             using (var game = app.Start("--game", "--url=" + site.Address))
             using (var pages = new Pages(app))
@@ -153,9 +158,7 @@ namespace Ralvalio.Tests
         public void Job9_F11TogglesFullscreenAndTheEarlierPlacementIsSaved()
         {
             var app = new App();
-            Directory.CreateDirectory(app.Profile("default"));
-            string saved = Path.Combine(app.Profile("default"), "window.txt");
-            File.WriteAllText(saved, "100 80 800 600 normal 0");
+            string saved = Saved(app, "default", "100 80 800 600 normal 0");
             using (var site = new Site())
             using (var game = app.Start("--game", "--url=" + site.Address))
             using (var pages = new Pages(app))

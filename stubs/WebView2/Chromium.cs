@@ -17,6 +17,7 @@ namespace Microsoft.Web.WebView2.Core
     internal sealed class Chromium
     {
         static readonly Dictionary<string, Task<Chromium>> running = new Dictionary<string, Task<Chromium>>();
+        static readonly ConcurrentDictionary<string, string> versions = new ConcurrentDictionary<string, string>();
         internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         readonly ClientWebSocket socket = new ClientWebSocket();
@@ -32,7 +33,7 @@ namespace Microsoft.Web.WebView2.Core
         static Chromium()
         {
             // No chromium outlives the program: Browser.close ends the browser with all its
-            // children, and a kill follows for one that does not answer.
+            // children, and closing the shell's input kills one that does not answer.
             AppDomain.CurrentDomain.ProcessExit += delegate
             {
                 lock (running)
@@ -53,7 +54,13 @@ namespace Microsoft.Web.WebView2.Core
             return file;
         }
 
+        // Asked once per executable: at the start and again by every window's environment.
         public static string Version(string executable)
+        {
+            return versions.GetOrAdd(executable, AskVersion);
+        }
+
+        static string AskVersion(string executable)
         {
             var start = new ProcessStartInfo(executable, "--version")
             {
@@ -116,8 +123,6 @@ namespace Microsoft.Web.WebView2.Core
                     if (++starts > 10) throw new InvalidOperationException("chromium ended at its start");
                     if (starts > 1) await Task.Delay(500).ConfigureAwait(false);
                     chromium.process = Process.Start(start);
-                    chromium.process.ErrorDataReceived += delegate { };
-                    chromium.process.OutputDataReceived += delegate { };
                     chromium.process.BeginErrorReadLine();
                     chromium.process.BeginOutputReadLine();
                 }

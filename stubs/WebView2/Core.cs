@@ -46,10 +46,9 @@ namespace Microsoft.Web.WebView2.Core
             string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             string executable = Chromium.Executable(browserExecutableFolder);
-            string version = await Task.Run(() => Chromium.Version(executable));
             return new CoreWebView2Environment
             {
-                BrowserVersionString = version,
+                BrowserVersionString = await Task.Run(() => Chromium.Version(executable)),
                 Chromium = await Chromium.For(executable,
                     userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2"),
                     options == null ? "" : options.AdditionalBrowserArguments)

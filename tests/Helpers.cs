@@ -212,8 +212,13 @@ namespace Ralvalio.Tests
                 return target != null;
             });
             string session = (string)Call("Target.attachToTarget", new { targetId = target["targetId"], flatten = true })["sessionId"];
-            var result = (Dictionary<string, object>)Call("Runtime.evaluate",
-                new { expression = script, returnByValue = true, awaitPromise = true }, session)["result"];
+            // The page's own scripts have run once it has loaded, as a person would wait to see it.
+            var result = (Dictionary<string, object>)Call("Runtime.evaluate", new
+            {
+                expression = "new Promise(loaded => document.readyState === 'complete' ? loaded() : addEventListener('load', loaded))" +
+                    ".then(() => (0, eval)(" + json.Serialize(script) + "))",
+                returnByValue = true, awaitPromise = true
+            }, session)["result"];
             Call("Target.detachFromTarget", new { sessionId = session });
             object value;
             return result.TryGetValue("value", out value) ? value : null;

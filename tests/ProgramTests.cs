@@ -114,6 +114,34 @@ namespace Ralvalio.Tests
             Assert.True(File.Exists(app.Exe + ".old"));
         }
 
+        [Fact]
+        public void Job7_RestartStartsTheNewExeAsAGameWindowAndTheLauncherCloses()
+        {
+            var app = new App();
+            byte[] zip = Zip("Ralvalio.exe", File.ReadAllBytes(app.Exe));
+            using (var site = new Site())
+            using (var launcher = app.Start("--url=" + site.Address))
+            using (var pages = new Pages(app))
+            {
+                site.Files["/update.zip"] = zip;
+                string page = site.Address + "launcher/";
+                pages.Evaluate(page, "document.getElementById('sha256').value = '" + Hex(zip) + "'; document.getElementById('update').click()");
+                App.Until(() => ((string)pages.Evaluate(page, "document.getElementById('replies').textContent")).Contains("{\"update\":\"ready\"}"));
+                pages.Evaluate(page, "document.getElementById('windowed').checked = false; document.getElementById('restart').click()");
+                Assert.True(launcher.WaitForExit(30000));
+            }
+            App.Until(() => System.Diagnostics.Process.GetProcesses().Any(p => Arguments(p.Id).Contains(app.Exe + "\0--game")));
+            var next = System.Diagnostics.Process.GetProcesses().Single(p => Arguments(p.Id).Contains(app.Exe + "\0--game"));
+            Assert.EndsWith("--game\0--profile=default\0--start=1280x720,0,0\0", Arguments(next.Id));
+            next.Kill();
+        }
+
+        static string Arguments(int process)
+        {
+            try { return File.ReadAllText("/proc/" + process + "/cmdline"); }
+            catch (IOException) { return ""; }
+        }
+
         // A profile's saved placement, as a closed game window writes it.
         static string Saved(App app, string profile, string placement)
         {

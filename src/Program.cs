@@ -113,6 +113,7 @@ namespace Ralvalio
             // A report that cannot be written is dropped; the exit code still carries the result.
             try { File.WriteAllText(file, new JavaScriptSerializer().Serialize(report)); }
             catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
 
         // Only a plain web address is ever handed to the default browser -

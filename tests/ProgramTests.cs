@@ -42,6 +42,10 @@ namespace Ralvalio.Tests
             string loader = Directory.GetDirectories(Path.Combine(app.Data, "Ralvalio", "bin")).Single();
             Assert.Matches("^[0-9a-f]{16}$", Path.GetFileName(loader));
             Assert.True(File.Exists(Path.Combine(loader, "WebView2Loader.dll")));
+
+            // A report that cannot be written is dropped; the exit code still tells.
+            Directory.CreateDirectory(Path.Combine(app.Folder, "folder.json"));
+            Assert.Equal(3, app.Run("--self-test=folder.json"));
         }
 
         [Fact]

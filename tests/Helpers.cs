@@ -192,12 +192,16 @@ namespace Ralvalio.Tests
             }
         }
 
+        IEnumerable<Dictionary<string, object>> PageTargets()
+        {
+            var targets = (System.Collections.ArrayList)Call("Target.getTargets", new { })["targetInfos"];
+            return targets.Cast<Dictionary<string, object>>().Where(t => (string)t["type"] == "page");
+        }
+
         // The addresses of the pages open now.
         public List<string> Open()
         {
-            var targets = (System.Collections.ArrayList)Call("Target.getTargets", new { })["targetInfos"];
-            return targets.Cast<Dictionary<string, object>>().Where(t => (string)t["type"] == "page")
-                .Select(t => (string)t["url"]).ToList();
+            return PageTargets().Select(t => (string)t["url"]).ToList();
         }
 
         // Runs a script in the page whose address starts with the given one, once there is one.
@@ -206,9 +210,7 @@ namespace Ralvalio.Tests
             Dictionary<string, object> target = null;
             App.Until(() =>
             {
-                var targets = (System.Collections.ArrayList)Call("Target.getTargets", new { })["targetInfos"];
-                target = targets.Cast<Dictionary<string, object>>().FirstOrDefault(t =>
-                    (string)t["type"] == "page" && ((string)t["url"]).StartsWith(address, StringComparison.Ordinal));
+                target = PageTargets().FirstOrDefault(t => ((string)t["url"]).StartsWith(address, StringComparison.Ordinal));
                 return target != null;
             });
             string session = (string)Call("Target.attachToTarget", new { targetId = target["targetId"], flatten = true })["sessionId"];

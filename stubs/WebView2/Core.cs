@@ -24,16 +24,13 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        static string loaderFolder;
-
         internal Chromium Chromium;
 
         public string BrowserVersionString { get; private set; }
 
-        // Kept as the real loader's folder would be; chromium needs no native loader.
+        // Chromium needs no native loader, so its folder is not used.
         public static void SetLoaderDllFolderPath(string folderPath)
         {
-            loaderFolder = folderPath;
         }
 
         // The version of the chromium in WEBVIEW2_BROWSER_EXECUTABLE_FOLDER, else in /usr/bin.

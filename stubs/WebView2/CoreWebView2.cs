@@ -154,13 +154,13 @@ namespace Microsoft.Web.WebView2.Core
         public void Navigate(string uri)
         {
             Uri parsed;
-            if (Uri.TryCreate(uri, UriKind.Absolute, out parsed) && (parsed.Scheme == "http" || parsed.Scheme == "https"))
+            // A request that leaves the machine is asked about when Fetch holds it; any other
+            // address is asked about here.
+            if (Uri.TryCreate(uri, UriKind.Absolute, out parsed) && (parsed.Scheme == "http" || parsed.Scheme == "https")
+                || Starting(uri))
             {
-                // A request that leaves the machine is asked about when Fetch holds it.
                 Send("Page.navigate", new Dictionary<string, object> { { "url", uri } });
-                return;
             }
-            if (Starting(uri)) Send("Page.navigate", new Dictionary<string, object> { { "url", uri } });
         }
 
         public void NavigateToString(string htmlContent)

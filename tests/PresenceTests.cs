@@ -37,7 +37,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job14_TheNewestCardIsSentOverThePipeAndClearingTheLastEmptiesIt()
+        public void TheNewestCardIsSentOverThePipeAndClearingTheLastEmptiesIt()
         {
             DiscordPresence.PipeName = "ralvalio-test-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "-";
             using (var pipe = new NamedPipeServerStream(DiscordPresence.PipeName + "0", PipeDirection.InOut, 1))

@@ -27,7 +27,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job1_NoRuntimeIsReportedWithExitCode3AfterTheOldExeIsRemovedAndTheLoaderWritten()
+        public void NoRuntimeIsReportedWithExitCode3AfterTheOldExeIsRemovedAndTheLoaderWritten()
         {
             var app = new App();
             Directory.CreateDirectory(Path.Combine(app.Folder, "empty"));
@@ -49,7 +49,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job1_AStartFailureIsReportedAsStartFailedWithExitCode1()
+        public void AStartFailureIsReportedAsStartFailedWithExitCode1()
         {
             var app = new App();
             // A browser that gives its version and then never starts.
@@ -67,7 +67,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job15_SelfTestShowsTheLauncherStartsAGameWindowAndCountsBothClosePaths()
+        public void SelfTestShowsTheLauncherStartsAGameWindowAndCountsBothClosePaths()
         {
             var app = new App();
             using (var site = new Site())
@@ -89,7 +89,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job4_ASiteWithoutALauncherHandsOverToTheGamePage()
+        public void ASiteWithoutALauncherHandsOverToTheGamePage()
         {
             var app = new App();
             using (var site = new Site { HideLauncher = true })
@@ -101,7 +101,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job6_TheUpdateIsCheckedAndSwappedInTheRunningExe()
+        public void TheUpdateIsCheckedAndSwappedInTheRunningExe()
         {
             var app = new App();
             byte[] release = System.Text.Encoding.UTF8.GetBytes("the next release");
@@ -119,7 +119,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job7_RestartStartsTheNewExeAsAGameWindowAndTheLauncherCloses()
+        public void RestartStartsTheNewExeAsAGameWindowAndTheLauncherCloses()
         {
             var app = new App();
             byte[] zip = Zip("Ralvalio.exe", File.ReadAllBytes(app.Exe));
@@ -156,7 +156,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job8_AGameWindowTakesItsSavedPlacementAndWritesItBackOnClose()
+        public void AGameWindowTakesItsSavedPlacementAndWritesItBackOnClose()
         {
             var app = new App();
             string saved = Saved(app, "p8", "100 80 800 600 normal 0");
@@ -172,7 +172,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job8_APlacementOffEveryScreenIsRejected()
+        public void APlacementOffEveryScreenIsRejected()
         {
             var app = new App();
             string saved = Saved(app, "default", "-9000 -9000 800 600 normal 0");
@@ -187,7 +187,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job9_F11TogglesFullscreenAndTheEarlierPlacementIsSaved()
+        public void F11TogglesFullscreenAndTheEarlierPlacementIsSaved()
         {
             var app = new App();
             string saved = Saved(app, "default", "100 80 800 600 normal 0");
@@ -217,7 +217,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job10_AnUnreachableGameShowsTheLocalPageWithARetryLink()
+        public void AnUnreachableGameShowsTheLocalPageWithARetryLink()
         {
             var app = new App();
             string game = "http://127.0.0.1:" + App.FreePort() + "/";
@@ -232,7 +232,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job11_OtherAddressesAndNewWindowsAreNotOpenedHereAndOnlyTheGameGetsItsPermissions()
+        public void OtherAddressesAndNewWindowsAreNotOpenedHereAndOnlyTheGameGetsItsPermissions()
         {
             var app = new App();
             using (var site = new Site())

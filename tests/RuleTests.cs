@@ -7,7 +7,7 @@ namespace Ralvalio.Tests
     public class RuleTests
     {
         [Fact]
-        public void Job2_EachOptionIsTakenAndAValueFailingItsCheckIsIgnored()
+        public void EachOptionIsTakenAndAValueFailingItsCheckIsIgnored()
         {
             var options = Options.Parse(new[]
             {
@@ -48,7 +48,7 @@ namespace Ralvalio.Tests
         }
 
         [Fact]
-        public void Job6_OnlyTheUpdateServerOrALocalSiteWhileTheGameIsLocalIsAllowed()
+        public void OnlyTheUpdateServerOrALocalSiteWhileTheGameIsLocalIsAllowed()
         {
             Assert.True(Updater.Allowed("https://ralvalio.example/download/r.zip", "https://play.ralvalio.example/"));
             Assert.False(Updater.Allowed("https://ralvalio.example/other/r.zip", "https://play.ralvalio.example/"));

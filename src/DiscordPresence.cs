@@ -95,8 +95,7 @@ namespace Ralvalio
             // No activity, or a bad application id, puts the frame's card away.
             if (activityValue == null || !IsId(app)) { Clear(owner); return; }
 
-            var activity = activityValue as Dictionary<string, object>;
-            if (activity == null) return;
+            if (!(activityValue is Dictionary<string, object>)) return;
 
             // Serializing here lets the worker send ready-made JSON and detect changes by plain
             // string comparison.

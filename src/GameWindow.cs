@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -249,7 +250,7 @@ namespace Ralvalio
         }
 
         // Apart from ScreenScale, so that a runtime without DeviceDpi fails only here.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         int FormDpi()
         {
             return DeviceDpi;
@@ -703,7 +704,7 @@ namespace Ralvalio
                     }
                     if (word.StartsWith("{", StringComparison.Ordinal))
                     {
-                        OnLauncherWord(word);
+                        OnPageWord(word);
                     }
                 };
 
@@ -805,7 +806,7 @@ namespace Ralvalio
             }
         }
 
-        void OnLauncherWord(string json)
+        void OnPageWord(string json)
         {
             Dictionary<string, object> word;
             try
@@ -1050,17 +1051,17 @@ namespace Ralvalio
                 await Task.Delay(500);
                 // One close message must have arrived; the pushState before window.close makes it
                 // reach the bridge, and a total of two is required to pass.
-                bool word = closeMessages == 1;
+                bool closeMessage = closeMessages == 1;
                 await core.ExecuteScriptAsync("history.pushState(null, ''); window.close()");
                 await Task.Delay(1000);
 
                 Program.Report["runtime"] = core.Environment.BrowserVersionString;
-                Program.Report["closeMessage"] = word;
+                Program.Report["closeMessage"] = closeMessage;
                 Program.Report["windowClose"] = closeMessages == 2 || sawWindowClose;
                 Program.Report["pageErrors"] = pageErrors;
                 Program.Report["discord"] = DiscordPresence.State;
                 Program.Report["windows"] = Program.OpenWindows;
-                EndSelfTest(canvas && word && closeMessages == 2, null);
+                EndSelfTest(canvas && closeMessage && closeMessages == 2, null);
             }
             catch (Exception e)
             {

@@ -113,7 +113,7 @@ namespace Ralvalio
                         say("{\"update\":\"progress\",\"percent\":" + percent + "}");
                     });
                     string hash;
-                    using (var store = SHA256.Create()) hash = Hex(store.ComputeHash(zip));
+                    using (var sha = SHA256.Create()) hash = Hex(sha.ComputeHash(zip));
                     // The whole archive is hashed before anything inside it is opened.
                     if (!hash.Equals(sha256, StringComparison.OrdinalIgnoreCase))
                     {

@@ -221,7 +221,9 @@ namespace Ralvalio.Tests
                     ".then(() => (0, eval)(" + json.Serialize(script) + "))",
                 returnByValue = true, awaitPromise = true
             }, session)["result"];
-            Call("Target.detachFromTarget", new { sessionId = session });
+            // A script that closes its page ends the session with it.
+            try { Call("Target.detachFromTarget", new { sessionId = session }); }
+            catch (InvalidOperationException) { }
             object value;
             return result.TryGetValue("value", out value) ? value : null;
         }

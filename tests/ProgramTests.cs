@@ -134,8 +134,8 @@ namespace Ralvalio.Tests
                 pages.Evaluate(page, "document.getElementById('windowed').checked = false; document.getElementById('restart').click()");
                 Assert.True(launcher.WaitForExit(30000));
             }
-            App.Until(() => System.Diagnostics.Process.GetProcesses().Any(p => Arguments(p.Id).Contains(app.Exe + "\0--game")));
-            var next = System.Diagnostics.Process.GetProcesses().Single(p => Arguments(p.Id).Contains(app.Exe + "\0--game"));
+            System.Diagnostics.Process next = null;
+            App.Until(() => (next = System.Diagnostics.Process.GetProcesses().SingleOrDefault(p => Arguments(p.Id).Contains(app.Exe + "\0--game"))) != null);
             Assert.EndsWith("--game\0--profile=default\0--start=1280x720,0,0\0", Arguments(next.Id));
             next.Kill();
         }

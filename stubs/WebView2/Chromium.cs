@@ -100,16 +100,16 @@ namespace Microsoft.Web.WebView2.Core
             File.Delete(port);
             var chromium = new Chromium();
             // A shell holds chromium and ends it once this program's end of its input closes, so
-            // not even a killed program leaves one behind.
+            // not even a killed program leaves one behind. Chromium's output goes nowhere: a reader
+            // of it that is still waiting when the program ends can keep Mono from ending.
             var start = new ProcessStartInfo("/bin/sh",
-                "-c 'exec 3<&0; \"$0\" \"$@\" < /dev/null 3<&- & c=$!; (read line <&3; kill $c) & wait $c' \"" + executable + "\" " +
+                "-c 'exec 3<&0; \"$0\" \"$@\" < /dev/null > /dev/null 2>&1 3<&- & c=$!; (read line <&3; kill $c) & wait $c' \"" + executable + "\" " +
                 "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking " +
                 "--disable-component-update --disable-sync --disable-quic --disable-popup-blocking " +
                 "--use-fake-device-for-media-stream --remote-debugging-port=0 " +
                 "\"--user-data-dir=" + folder + "\" " + arguments + " about:blank")
             {
-                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
-                RedirectStandardInput = true
+                UseShellExecute = false, RedirectStandardInput = true
             };
             // The browser writes its port and its socket's path once it listens. One that ends at
             // once may have found the folder still held by a chromium that is closing, and starts
@@ -123,8 +123,6 @@ namespace Microsoft.Web.WebView2.Core
                     if (++starts > 10) throw new InvalidOperationException("chromium ended at its start");
                     if (starts > 1) await Task.Delay(500).ConfigureAwait(false);
                     chromium.process = Process.Start(start);
-                    chromium.process.BeginErrorReadLine();
-                    chromium.process.BeginOutputReadLine();
                 }
                 await Task.Delay(100).ConfigureAwait(false);
                 try { lines = File.ReadAllLines(port); } catch (IOException) { }
